@@ -59,9 +59,10 @@ namespace AppServer
             using (client)
             {
                 var stream = client.GetStream();
-                // An idle session ends as the real server drops it: the connection closes without
-                // an end record.
+                // An idle session ends as the real server aborts it: the connection is reset, with
+                // no end record.
                 stream.ReadTimeout = idleSeconds * 1000;
+                client.LingerState = new LingerOption(true, 0);
                 var encoder = new BinaryMessageEncodingBindingElement().CreateMessageEncoderFactory().CreateSessionEncoder();
                 var buffers = BufferManager.CreateBufferManager(0, int.MaxValue);
                 var session = new Session();
