@@ -332,8 +332,12 @@ namespace KNmRpremBD
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // Each call builds a new channel and drops the old one without closing it; Dispose
-            // only closes the latest.
+            // Each call builds a new channel, so the old one is aborted first; it may be faulted
+            // after a lost connection.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
         }
 

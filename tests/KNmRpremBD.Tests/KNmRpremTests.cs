@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
@@ -29,6 +30,11 @@ namespace KNmRpremBD.Tests
             Assert.Equal(0, knm.ProgramLogin(new object[] { "ana", "secreto" }, out data_out, out error));
             Assert.Equal("ana", ((object[])data_out)[0]);
             return knm;
+        }
+
+        static int OpenConnections()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == Port && c.State == TcpState.Established);
         }
 
         static object[] Sql(KNmRprem knm, params object[] data_in)
@@ -67,6 +73,19 @@ namespace KNmRpremBD.Tests
             Assert.Equal(1, knm.ProgramLogin(new object[] { "ana", "" }, out data_out, out error));
             Assert.Equal("A user and a password are required", error);
             Assert.Equal("No session is logged in", Assert.Throws<COMException>(() => knm.GenerarRMT(new object[] { "x" })).Message);
+            knm.Dispose();
+        }
+
+        [Fact]
+        public void SetAppserverAgainLogsInOnANewConnectionAndReleasesTheOldOne()
+        {
+            var knm = LoggedIn();
+            var open = OpenConnections();
+            knm.Set_Appserver("127.0.0.1:" + Port, "KNmRprem");
+            object data_out;
+            String error;
+            Assert.Equal(0, knm.ProgramLogin(new object[] { "ana", "secreto" }, out data_out, out error));
+            Assert.Equal(open, OpenConnections());
             knm.Dispose();
         }
 
