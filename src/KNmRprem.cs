@@ -1,9 +1,3 @@
-using Byte = System.Byte;
-using DateTime = System.DateTime;
-using Int16 = System.Int16;
-using Int32 = System.Int32;
-using Single = System.Single;
-using String = System.String;
 using System;
 using System.ServiceModel;
 using System.Runtime.InteropServices;

@@ -1,4 +1,4 @@
-using String = System.String;
+using System;
 using System.ServiceModel;
 
 namespace KactusDiscovery
