@@ -10,7 +10,7 @@ namespace KNmRpremBD
     [ComVisible(true)]
     public interface IKNmRprem
     {
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String serverAddress, String serviceName);
 
         //Base Objects Functions
         Int32 ProgramLogin(Object p_data_in, out Object p_data_out, out String p_txtError);
@@ -39,7 +39,7 @@ namespace KNmRpremBD
         object g_data_out;
         String g_Txterror;
 
-        String g_valueA, g_valueB;
+        String g_serverAddress, g_serviceName;
 
         /// <summary>
         /// Shown to the user when the session has expired or the connection is lost.
@@ -55,7 +55,7 @@ namespace KNmRpremBD
         {
             // Reuses the values from the last Set_Appserver call, so Set_Appserver and
             // ProgramLogin must both have run before any retry can reconnect.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_serverAddress, g_serviceName);
             // ProgramLogin returns 0 on a communication or timeout failure, so only a result of 1
             // from the server stops the retry here.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -321,10 +321,10 @@ namespace KNmRpremBD
 
         #region IKNmRprem Members
 
-        public void Set_Appserver(String valueA, String valueB)
+        public void Set_Appserver(String serverAddress, String serviceName)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_serverAddress = serverAddress;
+            g_serviceName = serviceName;
 
             // Each call builds a new channel, so the old one is aborted first; it may be faulted
             // after a lost connection.
@@ -332,7 +332,7 @@ namespace KNmRpremBD
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IAppServerWcf>(serverAddress, serviceName).Channel;
         }
 
         #region Base Objects Functions
