@@ -60,7 +60,7 @@ namespace KNmRpremBD
             // from the server stops the retry here.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
-                throw new System.Runtime.InteropServices.COMException(g_Txterror);
+                throw new COMException(g_Txterror);
             }
         }
 
@@ -126,7 +126,7 @@ namespace KNmRpremBD
             }
 
             // A single value is wrapped in a one-item array; an existing array is passed as is.
-            if (Params is Object[] && !(Params is System.DBNull)) 
+            if (Params is Object[])
             {
                 @params = (Object[])Params; 
             }
@@ -473,10 +473,8 @@ namespace KNmRpremBD
         {
             try
             {
-                Object[] objArrPrograma = (Object[])pArrPrograma;
-
                 Object[] pData_out;
-                com.BuscarPathProgramaArreglo(objArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pData_out);
+                com.BuscarPathProgramaArreglo((Object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pData_out);
                 pDataOUT = pData_out;
             }
             catch (FaultException ex)
@@ -502,10 +500,7 @@ namespace KNmRpremBD
         {
             try
             {
-                object[] pDataIN_array = (Object[])pDataIN;
-
-                var result = com.GenerarRMT(pDataIN_array);
-                return result;
+                return com.GenerarRMT((Object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -529,9 +524,7 @@ namespace KNmRpremBD
         {
             try
             {
-                object[] pDataIN_array = (Object[])pDataIN;
-
-                com.AsignaEmpresa(pDataIN_array);
+                com.AsignaEmpresa((Object[])pDataIN);
             }
             catch (FaultException ex)
             {
