@@ -105,7 +105,7 @@ namespace KNmRpremBD.Tests
         }
 
         [Fact]
-        public void ProviderJobsReadWriteAndDescribeATable()
+        public void ProviderCallsReadWriteAndDescribeATable()
         {
             var knm = LoggedIn();
             Sql(knm, "CREATE TABLE PROV_T (ID, NAME); INSERT INTO PROV_T VALUES (1, 'uno'), (2, 'dos')");
@@ -134,7 +134,7 @@ namespace KNmRpremBD.Tests
         }
 
         [Fact]
-        public void SessionJobsAnswerForTheLoggedInUser()
+        public void SessionCallsAnswerForTheLoggedInUser()
         {
             var knm = LoggedIn();
             knm.AsignaEmpresa(new object[] { "EMP1" });
